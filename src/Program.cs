@@ -24,6 +24,7 @@ internal static class Program
     private static int Port = 49777;
     private static NamedPipeClientStream? Pipe;
     private static readonly object SendLock = new();
+    private static JsonObject? Presence; // last SET_ACTIVITY, sent again on each READY
 
     private static void Log(string m) => Console.WriteLine("[rpc] " + m);
 
@@ -121,7 +122,8 @@ internal static class Program
             ["args"] = args,
             ["nonce"] = Guid.NewGuid().ToString()
         };
-        Send(1, frame);
+        Presence = frame;
+        if (!Send(1, frame)) { Log("sem Discord; presence sera enviada ao conectar"); return; }
         Log(activity == null ? "presence limpa" : $"activity -> {activity["details"]} | {activity["state"]}");
     }
 
@@ -138,12 +140,12 @@ internal static class Program
         return null;
     }
 
-    private static void Send(int op, JsonNode json)
+    private static bool Send(int op, JsonNode json)
     {
         lock (SendLock)
         {
             var p = Pipe;
-            if (p == null) return;
+            if (p == null) return false;
             var data = Encoding.UTF8.GetBytes(json.ToJsonString(Jo));
             var hdr = new byte[8];
             BitConverter.TryWriteBytes(hdr.AsSpan(0, 4), op);
@@ -151,6 +153,7 @@ internal static class Program
             p.Write(hdr, 0, 8);
             p.Write(data, 0, data.Length);
             p.Flush();
+            return true;
         }
     }
 
@@ -194,6 +197,7 @@ internal static class Program
                     {
                         var msg = j["data"]?["message"]?.GetValue<string>() ?? "";
                         Log($"evt={evt} {msg}");
+                        if (evt == "READY" && Presence is JsonObject f) Send(1, f);
                     }
                 }
                 catch { }

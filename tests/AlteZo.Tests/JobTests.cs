@@ -172,12 +172,15 @@ public class JobTests
     }
 
     [Fact]
-    public async Task ReconnectsAfterDiscordClosesThePipe()
+    public async Task ReconnectsAfterDiscordClosesThePipeAndSendsThePresenceSetMeanwhile()
     {
         using var h = new Helper();
         await h.Handshake();
         h.Pipe.Dispose();
+        h.Line("""{"state":"Menu"}""");
         h.Pipe = h.NewPipe();
         await h.Handshake();
+        h.Reply(1, """{"cmd":"DISPATCH","evt":"READY","data":{"v":1}}""");
+        Assert.Equal("""{"state":"Menu"}""", (await h.Activity())["activity"]!.ToJsonString());
     }
 }
