@@ -150,7 +150,7 @@ internal static class Program
             var hdr = new byte[8];
             BitConverter.TryWriteBytes(hdr.AsSpan(0, 4), op);
             BitConverter.TryWriteBytes(hdr.AsSpan(4, 4), data.Length);
-            p.Write(hdr, 0, 8);
+            p.Write(hdr, 0, hdr.Length);
             p.Write(data, 0, data.Length);
             p.Flush();
             return true;
@@ -181,7 +181,7 @@ internal static class Program
         var hdr = new byte[8];
         while (true)
         {
-            if (!await ReadExact(p, hdr, 8)) break;
+            if (!await ReadExact(p, hdr, hdr.Length)) break;
             int op = BitConverter.ToInt32(hdr, 0);
             int n = BitConverter.ToInt32(hdr, 4);
             if (n < 0 || n > 10_000_000) break;
