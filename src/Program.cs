@@ -146,7 +146,7 @@ internal static class Program
         {
             var p = Pipe;
             if (p == null) return false;
-            var data = Encoding.UTF8.GetBytes(json.ToJsonString(Jo));
+            var data = Encoding.UTF8.GetBytes(json.ToJsonString(JsonOptions));
             var hdr = new byte[8];
             BitConverter.TryWriteBytes(hdr.AsSpan(0, 4), op);
             BitConverter.TryWriteBytes(hdr.AsSpan(4, 4), data.Length);
@@ -217,5 +217,5 @@ internal static class Program
         return true;
     }
 
-    private static readonly JsonSerializerOptions Jo = new() { WriteIndented = false };
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = false };
 }
